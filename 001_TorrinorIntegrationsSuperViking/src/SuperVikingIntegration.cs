@@ -74,7 +74,7 @@ namespace Torrinor.Integrations.SuperViking
                 LaserRemoteTimeoutSeconds = config.Bind("LaserEyes", "RemoteTimeoutSeconds", 0.75f, new ConfigDescription("Hide a remote beam if stop/update packets are lost for this many seconds.", new AcceptableValueRange<float>(0.25f, 5f))),
                 LaserRemoteWidth = config.Bind("LaserEyes", "RemoteBeamWidth", 0.04f, new ConfigDescription("Local visual width of replicated remote beams in metres.", new AcceptableValueRange<float>(0.005f, 0.25f))),
                 TemporalFieldsEnabled = config.Bind("TemporalFields", "Enabled", false, "EXPERIMENTAL GATE: apply spatial SuperSpeed fields to configured owner-authoritative creature and projectile relationships without changing global Unity time or other players."),
-                TemporalDomainShape = config.Bind("TemporalFields.Domain", "Shape", TemporalDomainShape.Sphere, "Host-authoritative domain shape. Box uses independent X/Y/Z sizes; Sphere uses Diameter."),
+                TemporalDomainShape = config.Bind("TemporalFields.Domain", "Shape", Core.Temporal.TemporalDomainShape.Sphere, "Host-authoritative domain shape. Box uses independent X/Y/Z sizes; Sphere uses Diameter."),
                 TemporalBoxSizeX = config.Bind("TemporalFields.Domain", "BoxSizeX", 30f, new ConfigDescription("Host-authoritative box width in metres.", new AcceptableValueRange<float>(1f, 400f))),
                 TemporalBoxSizeY = config.Bind("TemporalFields.Domain", "BoxSizeY", 30f, new ConfigDescription("Host-authoritative box height in metres.", new AcceptableValueRange<float>(1f, 400f))),
                 TemporalBoxSizeZ = config.Bind("TemporalFields.Domain", "BoxSizeZ", 30f, new ConfigDescription("Host-authoritative box depth in metres.", new AcceptableValueRange<float>(1f, 400f))),
@@ -185,7 +185,7 @@ namespace Torrinor.Integrations.SuperViking
     public sealed class Plugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Also used as the Harmony id, so UnpatchSelf in OnDestroy removes only patches made under
+        /// Also used as the Harmony id, so UnpatchAll in OnDestroy removes only patches made under
         /// this id. BepInEx names the config file after the GUID, so changing it starts a fresh
         /// config.
         /// </summary>
@@ -293,7 +293,7 @@ namespace Torrinor.Integrations.SuperViking
             SharedActionIntegration.Shutdown();
             if (_harmony != null)
             {
-                _harmony.UnpatchSelf();
+                _harmony.UnpatchAll(_harmony.Id);
                 _harmony = null;
             }
         }

@@ -77,13 +77,13 @@ namespace Torrinor.Core
         private void OnDestroy()
         {
             // The open operation is flushed while its patches are still installed, before
-            // UnpatchSelf removes them.
+            // UnpatchAll removes them.
             OperationDiagnostics.FlushNow("core shutdown");
             DestructionRealizationCoordinator.Shutdown();
             DiagnosticStorage.Shutdown();
             if (_harmony != null)
             {
-                _harmony.UnpatchSelf();
+                _harmony.UnpatchAll(_harmony.Id);
                 _harmony = null;
             }
         }
