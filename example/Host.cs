@@ -284,7 +284,7 @@ namespace Torrinor.Example
         {
             Say("Time.timeScale=" + Time.timeScale.ToString("0.###", Invariant) + " fixedDeltaTime=" + Time.fixedDeltaTime.ToString("0.####", Invariant)
                 + " soundsPlayed=" + (AudioMan.instance == null ? 0 : AudioMan.instance.m_soundsPlayed)
-                + " routedCallsToPeers=" + ZRoutedRpc.instance.m_sentToPeers);
+                + " routedCallsToPeers=" + ZRoutedRpc.instance.m_sentToPeers + " cursor=" + Cursor.lockState + (Cursor.visible ? "/visible" : "/hidden"));
             foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>())
             {
                 GameObject item = view.gameObject;

@@ -30,7 +30,11 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
             TemporalFieldNetwork.Initialize(log);
             // The network is initialized before this check, so it runs even with temporal fields
             // disabled.
-            if (!Plugin.Settings.TemporalFieldsEnabled.Value) return;
+            if (!Plugin.Settings.TemporalFieldsEnabled.Value)
+            {
+                log.LogInfo("Temporal fields are disabled by config; only the temporal-domain network is active, without creature, projectile or SuperSpeed adapters.");
+                return;
+            }
             TemporalProjectileSimulation.Install(harmony, log);
             TemporalCreatureSimulation.Install(harmony, log);
             Type type = AccessTools.TypeByName("SuperViking.SuperSpeed");
