@@ -125,7 +125,7 @@ namespace Torrinor.Integrations.SuperViking.LaserVision
                 }
                 // Build is retried every tick until a head and a material are found. The beam is
                 // not drawn until then.
-                if (beam.Root == null && !Build(beam, player)) continue;
+                if (!beam.Active || beam.Root == null && !Build(beam, player)) continue;
                 float interpolation = Mathf.Clamp(Plugin.Settings.LaserInterpolationMilliseconds.Value, 0f, 500f);
                 // Frame-rate independent smoothing, alpha = 1 - exp(-dt / tau). At 100 ms and a 16
                 // ms frame, alpha is about 0.15 of the remaining distance. Values of 0.01 ms or
