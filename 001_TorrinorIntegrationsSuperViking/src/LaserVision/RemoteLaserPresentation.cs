@@ -123,8 +123,8 @@ namespace Torrinor.Integrations.SuperViking.LaserVision
                     Remove.Add(pair.Key);
                     continue;
                 }
-                // Build is retried every tick until a head and a material are found. The beam is
-                // not drawn until then.
+                // A stopped beam only keeps its ordering state and is not drawn. Build is retried
+                // every tick until a head and a material are found. The beam is not drawn until then.
                 if (!beam.Active || beam.Root == null && !Build(beam, player)) continue;
                 float interpolation = Mathf.Clamp(Plugin.Settings.LaserInterpolationMilliseconds.Value, 0f, 500f);
                 // Frame-rate independent smoothing, alpha = 1 - exp(-dt / tau). At 100 ms and a 16
