@@ -189,10 +189,10 @@ namespace Torrinor.Core {
             }
             foreach (string legacyFolder in legacy) {
                 try {
-                    // Only empty top-level legacy folders are removed. Folders that still hold
-                    // entries are kept.
-                    if (Directory.Exists(legacyFolder) && !Directory.EnumerateFileSystemEntries(legacyFolder).Any())
-                        Directory.Delete(legacyFolder);
+                    // A legacy folder is removed once no file is left in it or its subfolders.
+                    // Folders that still hold files are kept.
+                    if (Directory.Exists(legacyFolder) && !Directory.EnumerateFiles(legacyFolder, "*", SearchOption.AllDirectories).Any())
+                        Directory.Delete(legacyFolder, true);
                 } catch { }
             }
             if (_log != null) _log.LogInfo("Migrated " + moved + " Torrinor diagnostic files from the profile into " + targetRoot + ".");
