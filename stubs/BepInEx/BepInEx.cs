@@ -16,21 +16,18 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
-        public string ProcessName { get; }
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
+        public BepInProcess(string ProcessName) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -38,13 +35,8 @@ namespace BepInEx
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
     }
 
@@ -57,7 +49,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -71,7 +62,7 @@ namespace BepInEx
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
             if (metadata == null) throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute.");
-            Info = new PluginInfo { Metadata = metadata, Instance = this };
+            Info = new PluginInfo { Metadata = metadata };
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
         }

@@ -10,11 +10,9 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly Dictionary<string, string> _values = new Dictionary<string, string>(StringComparer.Ordinal);
-        public string ConfigFilePath { get; }
 
         public ConfigFile(string configPath)
         {
-            ConfigFilePath = configPath;
             if (!File.Exists(configPath)) return;
             string section = string.Empty;
             foreach (string raw in File.ReadAllLines(configPath))
@@ -60,12 +58,10 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description;
             AcceptableValues = acceptableValues;
         }
     }
@@ -97,12 +93,10 @@ namespace BepInEx.Configuration
     public class ConfigEntry<T>
     {
         private T _value;
-        public T DefaultValue { get; }
         public ConfigDescription Description { get; }
 
         internal ConfigEntry(T defaultValue, ConfigDescription description)
         {
-            DefaultValue = defaultValue;
             Description = description;
             Value = defaultValue;
         }

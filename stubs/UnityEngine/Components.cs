@@ -51,9 +51,7 @@ namespace UnityEngine
 
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float deltaTime { get; private set; }
         public static float time { get; private set; }
-        public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
 
@@ -63,9 +61,7 @@ namespace UnityEngine
             unscaledDeltaTime = s_Ticked ? now - unscaledTime : 0f;
             s_Ticked = true;
             unscaledTime = now;
-            deltaTime = unscaledDeltaTime * timeScale;
-            time += deltaTime;
-            frameCount++;
+            time += unscaledDeltaTime * timeScale;
         }
     }
 
@@ -91,22 +87,6 @@ namespace UnityEngine
         }
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-
-        public override Bounds bounds
-        {
-            get
-            {
-                Vector3 scale = transform.lossyScale;
-                float diameter = 2f * radius * Math.Max(Math.Abs(scale.x), Math.Max(Math.Abs(scale.y), Math.Abs(scale.z)));
-                return new Bounds(transform.TransformPoint(center), new Vector3(diameter, diameter, diameter));
-            }
-        }
-    }
-
     public static class Physics
     {
         public static Collider[] OverlapSphere(Vector3 position, float radius)
@@ -126,7 +106,6 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         public float mass { get; set; } = 1f;
         public Vector3 velocity { get; set; }
-        public bool useGravity { get; set; } = true;
     }
 
     public class Renderer : Component
@@ -135,22 +114,9 @@ namespace UnityEngine
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public Material sharedMaterial { get; set; }
 
-        public Material material
-        {
-            get { return sharedMaterial; }
-            set { sharedMaterial = value; }
-        }
-
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public Rendering.LightProbeUsage lightProbeUsage { get; set; } = Rendering.LightProbeUsage.BlendProbes;
-    }
-
-    /// <summary>The game's mesh renderers; <see cref="size"/> is the stand-in's extent of the mesh.</summary>
-    public class MeshRenderer : Renderer
-    {
-        public Vector3 size { get; set; }
-        public override Bounds bounds => new Bounds(transform.position, size);
     }
 
     public class LineRenderer : Renderer
@@ -159,8 +125,8 @@ namespace UnityEngine
 
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
-        public Color startColor { get; set; } = new Color(1f, 1f, 1f);
-        public Color endColor { get; set; } = new Color(1f, 1f, 1f);
+        public Color startColor { get; set; }
+        public Color endColor { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public int numCapVertices { get; set; }
@@ -209,7 +175,7 @@ namespace UnityEngine
         public TextAlignment alignment { get; set; }
         public float characterSize { get; set; } = 1f;
         public int fontSize { get; set; }
-        public Color color { get; set; } = new Color(1f, 1f, 1f);
+        public Color color { get; set; }
     }
 
     public class Shader : Object

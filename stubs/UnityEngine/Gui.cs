@@ -111,9 +111,7 @@ namespace UnityEngine
 
     public sealed class GUILayoutOption
     {
-        internal GUILayoutOption(float width) => Width = width;
-
-        internal float Width { get; }
+        internal GUILayoutOption(float width) { }
     }
 
     public static class GUILayout

@@ -94,8 +94,6 @@ namespace UnityEngine
             return !(a == b);
         }
 
-        public static implicit operator bool(Object o) => !IsNull(o);
-
         public override bool Equals(object other) => ReferenceEquals(this, other);
 
         public override int GetHashCode() => m_InstanceId;
@@ -115,8 +113,6 @@ namespace UnityEngine
         private bool m_ActiveSelf = true;
         internal bool m_Destroying;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -125,8 +121,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-
-        public bool activeSelf => m_ActiveSelf;
 
         public bool activeInHierarchy
         {
@@ -306,10 +300,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount => m_Children.Count;
-
-        public Transform GetChild(int index) => m_Children[index];
-
         public Vector3 position
         {
             get { return m_Parent == null ? localPosition : m_Parent.TransformPoint(localPosition); }
@@ -333,7 +323,6 @@ namespace UnityEngine
         }
 
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 TransformPoint(Vector3 position) => this.position + rotation * Vector3.Scale(lossyScale, position);
@@ -346,8 +335,6 @@ namespace UnityEngine
         }
 
         private static float Divide(float value, float by) => by == 0f ? 0f : value / by;
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {

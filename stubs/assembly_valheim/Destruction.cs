@@ -65,13 +65,11 @@ public class EffectList
 
 public class ZSFX : MonoBehaviour
 {
-    public float m_createdAt;
     public bool m_played;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
-        m_createdAt = Time.time;
         m_played = false;
     }
 
@@ -116,7 +114,6 @@ public class AudioMan : MonoBehaviour
 public class ItemDrop : MonoBehaviour
 {
     public ZNetView m_nview;
-    public float m_spawnTime = -1f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
@@ -126,14 +123,12 @@ public class ItemDrop : MonoBehaviour
         ZDO zdo = m_nview.GetZDO();
         // Made by this peer and not set up before: a new drop, not one loaded again.
         if (zdo.m_uid.UserID == ZNet.GetUID() && zdo.GetFloat("spawntime", -1f) < 0f) OnCreateNew();
-        else m_spawnTime = zdo.GetFloat("spawntime", -1f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnCreateNew()
     {
-        m_spawnTime = Time.time;
-        m_nview.GetZDO().Set("spawntime", m_spawnTime);
+        m_nview.GetZDO().Set("spawntime", Time.time);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -162,9 +157,8 @@ public class MineRock5 : MonoBehaviour, IDestructible
     /// <summary>The health of each section.</summary>
     public float m_health = 50f;
     public string m_dropItem = "Stone";
-    /// <summary>How many support updates ran, and how many sections stood after the last one.</summary>
+    /// <summary>How many support updates ran.</summary>
     public int m_supportUpdates;
-    public int m_sectionsLeft;
 
     private void Awake()
     {
@@ -182,7 +176,6 @@ public class MineRock5 : MonoBehaviour, IDestructible
         {
             m_hitAreas.Add(new HitArea { m_collider = collider, m_health = m_health });
         }
-        m_sectionsLeft = m_hitAreas.Count;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -280,12 +273,6 @@ public class MineRock5 : MonoBehaviour, IDestructible
     private void UpdateSupport()
     {
         m_supportUpdates++;
-        int left = 0;
-        foreach (HitArea area in m_hitAreas)
-        {
-            if (area.m_health > 0f) left++;
-        }
-        m_sectionsLeft = left;
     }
 }
 
@@ -453,17 +440,12 @@ public class Destructible : MonoBehaviour, IDestructible
 
 public class Heightmap : MonoBehaviour
 {
-    public int m_pokes;
-    public int m_regenerations;
-    public int m_collisionRebuilds;
-    public int m_renderRebuilds;
     private bool m_dirty;
 
     /// <summary>Marks the terrain changed; a change not regenerated at once is by the next Update.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Poke(bool delayed)
     {
-        m_pokes++;
         m_dirty = true;
     }
 
@@ -476,7 +458,6 @@ public class Heightmap : MonoBehaviour
     public void Regenerate()
     {
         m_dirty = false;
-        m_regenerations++;
         RebuildCollisionMesh();
         RebuildRenderMesh();
     }
@@ -484,13 +465,11 @@ public class Heightmap : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RebuildCollisionMesh()
     {
-        m_collisionRebuilds++;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RebuildRenderMesh()
     {
-        m_renderRebuilds++;
     }
 }
 

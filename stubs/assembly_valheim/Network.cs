@@ -82,16 +82,6 @@ public class ZDO
         m_position = pos;
     }
 
-    public long GetOwner()
-    {
-        return m_owner;
-    }
-
-    public void SetOwner(long uid)
-    {
-        m_owner = uid;
-    }
-
     public bool IsOwner()
     {
         return m_owner == ZNet.GetUID();
@@ -220,18 +210,10 @@ public class ZPackage
 {
     private readonly MemoryStream m_stream = new MemoryStream();
     private readonly List<string> m_items = new List<string>();
-    private readonly bool m_fromBytes;
     private int m_readPos;
 
     public ZPackage()
     {
-    }
-
-    public ZPackage(byte[] data)
-    {
-        if (data == null) throw new ArgumentNullException("data");
-        m_stream.Write(data, 0, data.Length);
-        m_fromBytes = true;
     }
 
     private ZPackage(ZPackage source)
@@ -239,7 +221,6 @@ public class ZPackage
         byte[] data = source.GetArray();
         m_stream.Write(data, 0, data.Length);
         m_items.AddRange(source.m_items);
-        m_fromBytes = source.m_fromBytes;
     }
 
     public void Write(int data)
@@ -328,13 +309,6 @@ public class ZPackage
         return new Vector3(x, y, z);
     }
 
-    public ZDOID ReadZDOID()
-    {
-        long userID = ReadLong();
-        uint id = ReadUInt();
-        return new ZDOID(userID, id);
-    }
-
     private byte[] ReadBytes(int count)
     {
         if (m_readPos + count > m_stream.Length)
@@ -363,7 +337,6 @@ public class ZPackage
 
     public override string ToString()
     {
-        if (m_fromBytes) return "p:<" + Size().ToString(CultureInfo.InvariantCulture) + " bytes>";
         return "p:[" + string.Join(" ", m_items.ToArray()) + "]";
     }
 
@@ -421,33 +394,16 @@ public class ZRoutedRpc
 {
     public static ZRoutedRpc instance;
     public int m_sentToPeers;
-    private readonly bool m_server;
     private readonly Dictionary<string, Action<long, object[]>> m_functions = new Dictionary<string, Action<long, object[]>>();
 
     public ZRoutedRpc(bool server)
     {
-        m_server = server;
         instance = this;
     }
 
     public void Register<T>(string name, Action<long, T> f)
     {
         Add(name, 1, (sender, args) => f(sender, (T)args[0]));
-    }
-
-    public void Register<T1, T2>(string name, Action<long, T1, T2> f)
-    {
-        Add(name, 2, (sender, args) => f(sender, (T1)args[0], (T2)args[1]));
-    }
-
-    public void Register<T1, T2, T3>(string name, Action<long, T1, T2, T3> f)
-    {
-        Add(name, 3, (sender, args) => f(sender, (T1)args[0], (T2)args[1], (T3)args[2]));
-    }
-
-    public void Register<T1, T2, T3, T4>(string name, Action<long, T1, T2, T3, T4> f)
-    {
-        Add(name, 4, (sender, args) => f(sender, (T1)args[0], (T2)args[1], (T3)args[2], (T4)args[3]));
     }
 
     public void Register<T1, T2, T3, T4, T5>(string name, Action<long, T1, T2, T3, T4, T5> f)
