@@ -24,8 +24,7 @@ namespace Torrinor.Tests
             Directory.CreateDirectory(configFolder);
             if (coreConfig != null) File.WriteAllText(Path.Combine(configFolder, "foundation.torrinor.heimordination.cfg"), coreConfig);
             if (integrationConfig != null) File.WriteAllText(Path.Combine(configFolder, "foundation.torrinor.heimordination.superviking.cfg"), integrationConfig);
-            // The per-user data folder counts only when it exists.
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(profile, "data")).FullName);
+            UseDataFolder(profile);
             StringWriter output = new StringWriter();
             TextWriter previous = Console.Out;
             Console.SetOut(TextWriter.Synchronized(output));
@@ -38,6 +37,12 @@ namespace Torrinor.Tests
                 Console.SetOut(previous);
             }
             return new HostRun { Output = output.ToString(), Profile = profile, SessionDirectory = DiagnosticStorage.SessionDirectory };
+        }
+
+        /// <summary>The per-user data folder goes under the profile; it counts only when it exists.</summary>
+        internal static void UseDataFolder(string profile)
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(profile, "data")).FullName);
         }
 
         internal static string NewFolder()

@@ -232,7 +232,6 @@ namespace UnityEngine
             this.b = b;
             this.a = a;
         }
-
     }
 
     public struct Rect

@@ -16,7 +16,7 @@ namespace Torrinor.Tests.Core
             DiagnosticStorage.Shutdown();
             string profile = HostRun.NewFolder();
             Paths.ConfigPath = Path.Combine(profile, "BepInEx", "config");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(profile, "data")).FullName);
+            HostRun.UseDataFolder(profile);
             return profile;
         }
 
