@@ -75,10 +75,27 @@ namespace Torrinor.Integrations.SuperViking
 
         private static Exception RootFinalizer(Exception __exception, RootState __state)
         {
-            RockHitPresentationOptimization.EndGroundSlam();
+            // While the rock-hit budget holds the slam, the coordinator operation stays open
+            // through its audio window, so hit sounds requested after Impact are counted too;
+            // FlushPending then ends it here.
+            if (!RockHitPresentationOptimization.EndGroundSlam(__state.CoordinatorOperationId))
+            {
+                EndCoordinator(__state.CoordinatorOperationId);
+            }
+            // Converts ticks to ms. For example, 25,000 ticks at a Frequency of 10,000,000 gives
+            // 2.5.
+            double milliseconds = (Stopwatch.GetTimestamp() - __state.Started) * 1000.0 / Stopwatch.Frequency;
+            OperationDiagnostics.CompleteRoot(__state.OperationId, milliseconds, __exception);
+            // Returning the received exception keeps Impact's original failure. A null would have
+            // swallowed it.
+            return __exception;
+        }
+
+        internal static void EndCoordinator(int coordinatorOperationId)
+        {
             // Called even when the id is 0, so the summary is always read before counts are
             // recorded.
-            DestructionRealizationCoordinator.Summary coordinatorSummary = DestructionRealizationCoordinator.End(__state.CoordinatorOperationId);
+            DestructionRealizationCoordinator.Summary coordinatorSummary = DestructionRealizationCoordinator.End(coordinatorOperationId);
             if (Plugin.Settings.DetailedDestructionDiagnosticsEnabled.Value)
             {
                 OperationDiagnostics.RecordCount("Torrinor.Destruction.VisualEligible", coordinatorSummary.VisualEligible);
@@ -89,13 +106,6 @@ namespace Torrinor.Integrations.SuperViking
                 OperationDiagnostics.RecordCount("Torrinor.Destruction.AudioGroups", coordinatorSummary.AudioGroups);
                 OperationDiagnostics.RecordCount("Torrinor.Destruction.FootprintEvents", coordinatorSummary.FootprintEvents);
             }
-            // Converts ticks to ms. For example, 25,000 ticks at a Frequency of 10,000,000 gives
-            // 2.5.
-            double milliseconds = (Stopwatch.GetTimestamp() - __state.Started) * 1000.0 / Stopwatch.Frequency;
-            OperationDiagnostics.CompleteRoot(__state.OperationId, milliseconds, __exception);
-            // Returning the received exception keeps Impact's original failure. A null would have
-            // swallowed it.
-            return __exception;
         }
     }
 }

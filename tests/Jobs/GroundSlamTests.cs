@@ -72,6 +72,9 @@ namespace Torrinor.Tests.Jobs
 
             Assert.Equal((16, 6, 3), (Count(run, "Torrinor.Destruction.VisualEligible"), Count(run, "Torrinor.Destruction.VisualRealized"),
                 Count(run, "Torrinor.Destruction.VisualGroups")));
+            // Hit sounds play after Impact returns, inside the audio window that keeps the coordinator operation open.
+            Assert.Equal((6, 6, 3), (Count(run, "Torrinor.Destruction.AudioEligible"), Count(run, "Torrinor.Destruction.AudioRealized"),
+                Count(run, "Torrinor.Destruction.AudioGroups")));
             Assert.Equal(3, Count(run, "Torrinor.RockHitEffects.AggregatedGroups"));
             Assert.Equal(16 + 3, Count(run, "EffectList.Create"));
             // Only the eight hits that broke a section still check support.

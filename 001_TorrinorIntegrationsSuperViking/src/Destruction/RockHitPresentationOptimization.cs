@@ -58,6 +58,7 @@ namespace Torrinor.Integrations.SuperViking.Destruction
         /// at least AudioWindowSeconds after the outermost GroundSlam ends.
         /// </summary>
         private static float _audioWindowUntil;
+        private static int _coordinatorOperationId;
         private static long _destroyedSectionHitsSkipped;
         /// <summary>
         /// Bounds TaggedSounds growth; sounds past this count are never tagged and so are never
@@ -222,17 +223,20 @@ namespace Torrinor.Integrations.SuperViking.Destruction
             }
         }
 
-        internal static void EndGroundSlam()
+        /// <summary>True when the outermost slam ends here; its coordinator operation is then ended by FlushPending.</summary>
+        internal static bool EndGroundSlam(int coordinatorOperationId)
         {
             // An End without a matching Begin is ignored, so the depth never goes negative.
             if(!_installed || _groundSlamDepth<=0)
-                return;
+                return false;
             if(--_groundSlamDepth!=0)
-                return;
+                return false;
             _pendingFlush=true;
+            _coordinatorOperationId=coordinatorOperationId;
             // Never shortens a window that already reaches further.
             _audioWindowUntil=Mathf.Max(_audioWindowUntil,Time.unscaledTime+AudioWindowSeconds);
             _currentHitEffect=null;
+            return true;
         }
 
         /// <summary>
@@ -281,6 +285,8 @@ namespace Torrinor.Integrations.SuperViking.Destruction
             OperationDiagnostics.RecordCount("Torrinor.DestroyedRockSectionHitsSkipped",_destroyedSectionHitsSkipped);
             if(_log!=null && (Budget.Suppressed>0 || EffectBudget.Suppressed>0 || _destroyedSectionHitsSkipped>0))
                 _log.LogInfo("GroundSlam presentation/redundancy budget: effects="+EffectBudget.Admitted+"/"+EffectBudget.Suppressed+" admitted/suppressed, audio="+Budget.Admitted+"/"+Budget.Suppressed+", destroyed-section hits skipped="+_destroyedSectionHitsSkipped+".");
+            GroundSlamDiagnostics.EndCoordinator(_coordinatorOperationId);
+            _coordinatorOperationId=0;
             _pendingFlush=false;
             TaggedSounds.Clear();
             CompositeEffects.Clear();
