@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Torrinor.Core {
     /// <summary>Small JSON artifacts for automation without (de)serializer dependencies.</summary>
@@ -99,9 +100,10 @@ namespace Torrinor.Core {
         static string Quote(string value) {
             if (value == null) return "null";
             // Backslashes are escaped first so the backslashes added for quotes and line breaks
-            // are not doubled.
-            return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"")
-                               .Replace("\r", "\\r").Replace("\n", "\\n") + "\"";
+            // are not doubled. Other control characters, such as tabs, become \u escapes.
+            return "\"" + Regex.Replace(value.Replace("\\", "\\\\").Replace("\"", "\\\"")
+                               .Replace("\r", "\\r").Replace("\n", "\\n"),
+                               "[\\x00-\\x1f]", match => "\\u" + ((int)match.Value[0]).ToString("x4")) + "\"";
         }
     }
 }

@@ -23,5 +23,17 @@ namespace Torrinor.Tests.Jobs
             Assert.Contains("Rejected malformed shared-action presentation packet", run.Output);
             Assert.Contains("Shared action presentation traffic: sent=5, received=2.", run.Output);
         }
+
+        [Fact]
+        public void APreparingHeartbeatKeepsTheRemoteHandsWhereThePhaseHasRampedThem()
+        {
+            HostRun run = HostRun.Start("frames 1\npeer 2 3 0 0\n" + Rpc + "i:1 i:1 l:0 u:0 f:1.5]\nframes 20\nshow\n" +
+                Rpc + "i:2 i:1 l:0 u:0 f:1.5]\nframes 1\nshow\nquit\n",
+                integrationConfig: "[SharedActions]\nEnabled = true\n");
+
+            MatchCollection hands = Regex.Matches(run.Output, @"Player\(Clone\) 2:1 at \(3, 0, 0\).* hands=(.*)");
+            Assert.Equal("(2.808, 1.669, 0.504)/(3.192, 1.669, 0.504)", hands[0].Groups[1].Value);
+            Assert.Equal(hands[0].Groups[1].Value, hands[1].Groups[1].Value);
+        }
     }
 }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
@@ -233,8 +234,9 @@ namespace Torrinor.Integrations.SuperViking.LiftThrow
         private static string Quote(string value)
         {
             // Backslashes are escaped before quotes, so the backslash added for a quote is not
-            // doubled.
-            return "\"" + (value ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            // doubled. Control characters such as line breaks become \u escapes.
+            return "\"" + Regex.Replace((value ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\""),
+                "[\\x00-\\x1f]", match => "\\u" + ((int)match.Value[0]).ToString("x4")) + "\"";
         }
 
         private sealed class Attempt { internal int Id; internal readonly List<Candidate> Candidates = new List<Candidate>(); }

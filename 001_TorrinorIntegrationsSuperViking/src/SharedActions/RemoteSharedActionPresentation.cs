@@ -40,6 +40,7 @@ internal static class RemoteSharedActionPresentation
     {
         internal SharedActionPacket Packet;
         internal float ReceivedAt;
+        internal float PhaseStartedAt;
         internal Player Player;
         internal Transform LeftArm;
         internal Transform LeftFore;
@@ -66,9 +67,13 @@ internal static class RemoteSharedActionPresentation
             Poses.Add(key, pose);
         }
 
-        // Every packet restarts ReceivedAt, heartbeats included. Expiry therefore counts silence
-        // since the last packet, and the age Weight sees starts from that packet, not from the
-        // start of the phase.
+        // Every packet restarts ReceivedAt, heartbeats included, so expiry counts silence since the
+        // last packet. The age Weight sees starts with the phase: only a new action or phase
+        // restarts it, not a heartbeat.
+        if (pose.Packet.ActionId != packet.ActionId || pose.Packet.Phase != packet.Phase)
+        {
+            pose.PhaseStartedAt = now;
+        }
         pose.Packet = packet;
         pose.ReceivedAt = now;
     }
@@ -105,7 +110,7 @@ internal static class RemoteSharedActionPresentation
             if (player != null && Bind(pose, player))
             {
                 Vector3 target = Target(pose, player);
-                float weight = Weight(pose.Packet.Phase, now - pose.ReceivedAt);
+                float weight = Weight(pose.Packet.Phase, now - pose.PhaseStartedAt);
                 if (weight <= 0f)
                 {
                     continue;
@@ -195,9 +200,10 @@ internal static class RemoteSharedActionPresentation
 
     private static bool Bind(Pose pose, Player player)
     {
-        // Unity reports destroyed transforms as null, so a replaced visual fails this test and
-        // triggers a fresh bone search.
-        if (pose.LeftArm != null && pose.RightArm != null)
+        // Unity reports destroyed transforms as null, so a replaced visual or a missing bone fails
+        // this test and triggers a fresh bone search.
+        if (pose.LeftArm != null && pose.LeftFore != null && pose.LeftHand != null &&
+            pose.RightArm != null && pose.RightFore != null && pose.RightHand != null)
         {
             return true;
         }
