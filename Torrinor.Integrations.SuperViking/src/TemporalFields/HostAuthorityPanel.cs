@@ -154,7 +154,7 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
                 long playerId = order[i];
                 Player player = players.FirstOrDefault(p => p.GetZDOID().UserID == playerId);
                 GUILayout.BeginHorizontal();
-                GUILayout.Label((i + 1).ToString() + " · " + (player == null ? playerId.ToString(CultureInfo.InvariantCulture) : player.GetPlayerName()), GUILayout.Width(270f));
+                GUILayout.Label((i + 1) + " · " + (player == null ? playerId.ToString(CultureInfo.InvariantCulture) : player.GetPlayerName()), GUILayout.Width(270f));
                 // The first row cannot move up and the last row cannot move down.
                 GUI.enabled = i > 0;
                 if (GUILayout.Button("↑", GUILayout.Width(42f)))

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using HarmonyLib;
 using UnityEngine;
+using Torrinor.Core.Temporal;
 
 namespace Torrinor.Integrations.SuperViking.TemporalFields
 {
@@ -25,13 +27,13 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
 
         private sealed class Domain
         {
-            internal Core.Temporal.TemporalFieldPacket Packet;
+            internal TemporalFieldPacket Packet;
             internal float ReceivedAt;
             internal GameObject Root;
             internal TextMesh Label;
             internal readonly List<LineRenderer> Lines = new List<LineRenderer>();
-            internal Core.Temporal.TemporalDomainShape BuiltShape;
-            internal Core.Temporal.TemporalPoint BuiltDimensions;
+            internal TemporalDomainShape BuiltShape;
+            internal TemporalPoint BuiltDimensions;
         }
         private static readonly Dictionary<Key, Domain> Domains = new Dictionary<Key, Domain>();
         /// <summary>
@@ -42,7 +44,7 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
         private static Material _material;
         private static int _policyRevision;
 
-        internal static void Receive(Core.Temporal.TemporalFieldPacket packet, float now)
+        internal static void Receive(TemporalFieldPacket packet, float now)
         {
             // A packet with a higher policy revision discards every shown zone before it is
             // stored; lower revisions are stored without clearing.
@@ -94,7 +96,7 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
             foreach (Key key in Remove) Domains.Remove(key);
         }
 
-        private static bool WithinDistance(Core.Temporal.TemporalFieldPacket packet)
+        private static bool WithinDistance(TemporalFieldPacket packet)
         {
             Camera camera = Camera.main;
             if (camera == null) return true;
@@ -112,7 +114,7 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
             domain.Root = new GameObject("TorrinorTemporalDomain_" + domain.Packet.OwnerId + "_" + domain.Packet.FieldId);
             domain.BuiltShape = domain.Packet.Shape;
             domain.BuiltDimensions = domain.Packet.Dimensions;
-            if (domain.Packet.Shape == Core.Temporal.TemporalDomainShape.Box) BuildBox(domain, material); else BuildSphere(domain, material);
+            if (domain.Packet.Shape == TemporalDomainShape.Box) BuildBox(domain, material); else BuildSphere(domain, material);
             GameObject identity = new GameObject("authority");
             identity.transform.SetParent(domain.Root.transform, false);
             // The label sits 0.75 above the top face; with Dimensions.Y of 4 it is 2.75 above the
@@ -131,8 +133,8 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
             for (int i = 0; i < 12; i++)
             {
                 LineRenderer line = Line(domain.Root.transform, material, 2, false);
-                var a = Core.Temporal.TemporalDomainGeometry.BoxCorner(domain.Packet.Dimensions, Core.Temporal.TemporalDomainGeometry.BoxEdgeCorner(i, false));
-                var b = Core.Temporal.TemporalDomainGeometry.BoxCorner(domain.Packet.Dimensions, Core.Temporal.TemporalDomainGeometry.BoxEdgeCorner(i, true));
+                var a = TemporalDomainGeometry.BoxCorner(domain.Packet.Dimensions, TemporalDomainGeometry.BoxEdgeCorner(i, false));
+                var b = TemporalDomainGeometry.BoxCorner(domain.Packet.Dimensions, TemporalDomainGeometry.BoxEdgeCorner(i, true));
                 line.SetPosition(0, new Vector3(a.X, a.Y, a.Z)); line.SetPosition(1, new Vector3(b.X, b.Y, b.Z));
                 domain.Lines.Add(line);
             }
@@ -140,7 +142,6 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
 
         private static void BuildSphere(Domain domain, Material material)
         {
-            float radius = domain.Packet.Dimensions.X * 0.5f;
             for (int plane = 0; plane < 3; plane++)
             {
                 LineRenderer circle = Line(domain.Root.transform, material, 65, true);
@@ -149,7 +150,7 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
                 for (int i = 0; i <= 64; i++)
                 {
                     float theta = i * Mathf.PI * 2f / 64f;
-                    var p = Core.Temporal.TemporalDomainGeometry.SpherePoint(radius * 2f, (Core.Temporal.TemporalCirclePlane)plane, theta);
+                    var p = TemporalDomainGeometry.SpherePoint(domain.Packet.Dimensions.X, (TemporalCirclePlane)plane, theta);
                     circle.SetPosition(i, new Vector3(p.X, p.Y, p.Z));
                 }
                 domain.Lines.Add(circle);
@@ -201,8 +202,8 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
         private static Material Material()
         {
             if (_material != null) return _material;
-            Type type = HarmonyLib.AccessTools.TypeByName("SuperViking.Util.SpeedTrail");
-            var method = type == null ? null : HarmonyLib.AccessTools.Method(type, "FindTrailMaterial");
+            Type type = AccessTools.TypeByName("SuperViking.Util.SpeedTrail");
+            var method = type == null ? null : AccessTools.Method(type, "FindTrailMaterial");
             Material source = method == null ? null : method.Invoke(null, null) as Material;
             // Copies SuperViking's trail material so changes here never alter the one it owns.
             // HideAndDontSave keeps it from being freed with a scene, so Shutdown destroys it.
@@ -222,7 +223,7 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
             return _material;
         }
 
-        private static bool Same(Core.Temporal.TemporalPoint a, Core.Temporal.TemporalPoint b) { return a.X == b.X && a.Y == b.Y && a.Z == b.Z; }
+        private static bool Same(TemporalPoint a, TemporalPoint b) { return a.X == b.X && a.Y == b.Y && a.Z == b.Z; }
 
         private static void Destroy(Domain domain)
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using BepInEx.Logging;
 using UnityEngine;
 using Torrinor.Core.Temporal;
 
@@ -21,7 +22,7 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
         private const string CapabilityRpc = "Torrinor_TemporalCapability_v1";
 
         private static ZRoutedRpc _registeredRpc;
-        private static BepInEx.Logging.ManualLogSource _log;
+        private static ManualLogSource _log;
         /// <summary>
         /// Starts at 1 and only grows when RefreshPolicyRevision sees a changed settings
         /// fingerprint. Shutdown does not reset it, so it keeps counting across sessions.
@@ -67,7 +68,7 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
             internal float ExpiresAt;
         }
 
-        internal static void Initialize(BepInEx.Logging.ManualLogSource log) { _log = log; }
+        internal static void Initialize(ManualLogSource log) { _log = log; }
 
         /// <summary>
         /// EnsureRegistered runs first so a changed ZRoutedRpc instance clears old session state
@@ -135,8 +136,7 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
             current.Register<ZPackage>(EffectiveRpc, ReceiveEffective);
             current.Register<ZPackage>(CapabilityRpc, ReceiveCapability);
             if (_log != null)
-                _log.LogInfo("Registered authoritative temporal-domain RPC protocol v" +
-                    4.ToString() + ".");
+                _log.LogInfo("Registered authoritative temporal-domain RPC protocol v4.");
         }
 
         private static void ReceiveRequest(long sender, ZPackage package)
@@ -156,13 +156,13 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
                 if (protocol != 4 || fieldId == 0)
                 {
                     if (_log != null)
-                        _log.LogWarning("Rejected temporal request with incompatible protocol/field from authenticated sender " + sender.ToString() + ".");
+                        _log.LogWarning("Rejected temporal request with incompatible protocol/field from authenticated sender " + sender + ".");
                     return;
                 }
                 if (!IsKnownPeer(sender))
                 {
                     if (_log != null)
-                        _log.LogWarning("Rejected temporal request from sender not present in the server peer set: " + sender.ToString() + ".");
+                        _log.LogWarning("Rejected temporal request from sender not present in the server peer set: " + sender + ".");
                     return;
                 }
                 // Only activation needs every connected peer to report compatibility; deactivation
@@ -170,8 +170,7 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
                 if (active && !AllPeersCompatible())
                 {
                     _requestsRejected++;
-                    if (_log != null) _log.LogWarning("Rejected temporal activation until every connected peer reports enabled protocol v"
-                        + 4.ToString() + ".");
+                    if (_log != null) _log.LogWarning("Rejected temporal activation until every connected peer reports enabled protocol v4.");
                     return;
                 }
                 DomainKey key = new DomainKey{ Owner = sender, Field = fieldId };
@@ -182,7 +181,7 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
                 Vector3 candidatePosition = anchor == null ? Vector3.zero : new Vector3(anchor.Center.X, anchor.Center.Y, anchor.Center.Z);
                 if (active && anchor == null && !TryGetOwnerPosition(sender, out candidatePosition))
                 {
-                    if (_log != null) _log.LogWarning("Rejected temporal activation because no authoritative character ZDO represents sender " + sender.ToString() + ".");
+                    if (_log != null) _log.LogWarning("Rejected temporal activation because no authoritative character ZDO represents sender " + sender + ".");
                     return;
                 }
                 // Without an anchor, a deactivation is centred on the quantized origin; with one,
@@ -371,7 +370,7 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
                 if (CompatiblePeers.TryGetValue(peer.m_uid, out seen) &&
                     TemporalCompatibilityRules.IsCompatible(4, true, now - seen)) ++compatible;
             }
-            return compatible.ToString() + "/" + remote.ToString() + " remote peers compatible";
+            return compatible + "/" + remote + " remote peers compatible";
         }
 
         internal static int PolicyRevision { get { return _policyRevision; } }
@@ -544,11 +543,11 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
             // Forget it without making an RPC removal call in its not-started
             // state, which would escape the plugin's top-level load containment.
             if (_log != null && (_requests != 0L || _effectiveSent != 0L || _effectiveReceived != 0L))
-                _log.LogInfo("Temporal-domain traffic: requests=" + _requests.ToString() +
-                    ", effectiveSent=" + _effectiveSent.ToString() +
-                    ", effectiveReceived=" + _effectiveReceived.ToString() +
-                    ", authorityAccepted=" + _requestsAccepted.ToString() +
-                    ", authorityRejected=" + _requestsRejected.ToString() + ".");
+                _log.LogInfo("Temporal-domain traffic: requests=" + _requests +
+                    ", effectiveSent=" + _effectiveSent +
+                    ", effectiveReceived=" + _effectiveReceived +
+                    ", authorityAccepted=" + _requestsAccepted +
+                    ", authorityRejected=" + _requestsRejected + ".");
             _registeredRpc = null;
             _requests = 0L;
             _effectiveSent = 0L;

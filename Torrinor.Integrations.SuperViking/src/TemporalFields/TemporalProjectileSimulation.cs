@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using Torrinor.Core.Temporal;
@@ -39,9 +40,9 @@ namespace Torrinor.Integrations.SuperViking.TemporalFields
         /// from _evaluatedOwner.
         /// </summary>
         private static readonly TemporalRelationResolver RelationResolver = ResolveRelation;
-        private static BepInEx.Logging.ManualLogSource _log;
+        private static ManualLogSource _log;
 
-        internal static void Install(Harmony harmony, BepInEx.Logging.ManualLogSource log)
+        internal static void Install(Harmony harmony, ManualLogSource log)
         {
             _log = log;
             MethodInfo method = AccessTools.Method(typeof(Projectile), "FixedUpdate");
