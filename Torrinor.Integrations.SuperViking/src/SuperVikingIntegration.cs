@@ -241,7 +241,7 @@ namespace Torrinor.Integrations.SuperViking
             SharedActionDiagnostics.Install(_harmony, Log);
             SharedActionIntegration.Install(_harmony, Log);
             LaserVisionIntegration.Install(_harmony, Log);
-            Log.LogInfo("Torrinor — SuperViking Integration 1.2.0 loaded. High-risk gameplay adapters remain disabled by default.");
+            Log.LogInfo(PluginName + " " + PluginVersion + " loaded. High-risk gameplay adapters remain disabled by default.");
         }
 
         /// <summary>

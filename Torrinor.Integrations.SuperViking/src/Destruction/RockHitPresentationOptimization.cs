@@ -24,7 +24,7 @@ namespace Torrinor.Integrations.SuperViking.Destruction
         [ThreadStatic] private static int _groundSlamDepth;
         [ThreadStatic] private static MineRock5 _supportRpcInstance;
         [ThreadStatic] private static int _supportRpcArea;
-        private static readonly RockHitAudioBudget Budget = new RockHitAudioBudget();
+        private static readonly RockHitAudioBudget AudioBudget = new RockHitAudioBudget();
         /// <summary>
         /// Effects and audio get separate budgets built from the same settings, so suppressing an
         /// effect does not use up sound admissions.
@@ -115,7 +115,7 @@ namespace Torrinor.Integrations.SuperViking.Destruction
         /// Resolves every patched member and reflected field before patching anything; if any is
         /// missing nothing is patched and _installed stays false, so Begin and End do nothing.
         /// </summary>
-        internal static void Install(HarmonyLib.Harmony harmony, ManualLogSource log)
+        internal static void Install(Harmony harmony, ManualLogSource log)
         {
             _log = log;
             if (!Plugin.Settings.RockHitAudioBudgetEnabled.Value)
@@ -210,7 +210,7 @@ namespace Torrinor.Integrations.SuperViking.Destruction
             if(_groundSlamDepth++==0)
             {
                 FlushPending();
-                Budget.Reset(Plugin.Settings.RockHitMaximumAudioRequests.Value,Plugin.Settings.RockHitMaximumAudioRequestsPerCell.Value,Plugin.Settings.RockHitAudioCellSize.Value);
+                AudioBudget.Reset(Plugin.Settings.RockHitMaximumAudioRequests.Value,Plugin.Settings.RockHitMaximumAudioRequestsPerCell.Value,Plugin.Settings.RockHitAudioCellSize.Value);
                 EffectBudget.Reset(Plugin.Settings.RockHitMaximumAudioRequests.Value,Plugin.Settings.RockHitMaximumAudioRequestsPerCell.Value,Plugin.Settings.RockHitAudioCellSize.Value);
                 TaggedSounds.Clear();
                 CompositeEffects.Clear();
@@ -278,13 +278,13 @@ namespace Torrinor.Integrations.SuperViking.Destruction
                 }
                 finally { _flushingComposites=false; }
             }
-            OperationDiagnostics.RecordCount("Torrinor.RockHitAudio.Admitted",Budget.Admitted);
-            OperationDiagnostics.RecordCount("Torrinor.RockHitAudio.Suppressed",Budget.Suppressed);
+            OperationDiagnostics.RecordCount("Torrinor.RockHitAudio.Admitted",AudioBudget.Admitted);
+            OperationDiagnostics.RecordCount("Torrinor.RockHitAudio.Suppressed",AudioBudget.Suppressed);
             OperationDiagnostics.RecordCount("Torrinor.RockHitEffects.Admitted",EffectBudget.Admitted);
             OperationDiagnostics.RecordCount("Torrinor.RockHitEffects.Suppressed",EffectBudget.Suppressed);
             OperationDiagnostics.RecordCount("Torrinor.DestroyedRockSectionHitsSkipped",_destroyedSectionHitsSkipped);
-            if(_log!=null && (Budget.Suppressed>0 || EffectBudget.Suppressed>0 || _destroyedSectionHitsSkipped>0))
-                _log.LogInfo("GroundSlam presentation/redundancy budget: effects="+EffectBudget.Admitted+"/"+EffectBudget.Suppressed+" admitted/suppressed, audio="+Budget.Admitted+"/"+Budget.Suppressed+", destroyed-section hits skipped="+_destroyedSectionHitsSkipped+".");
+            if(_log!=null && (AudioBudget.Suppressed>0 || EffectBudget.Suppressed>0 || _destroyedSectionHitsSkipped>0))
+                _log.LogInfo("GroundSlam presentation/redundancy budget: effects="+EffectBudget.Admitted+"/"+EffectBudget.Suppressed+" admitted/suppressed, audio="+AudioBudget.Admitted+"/"+AudioBudget.Suppressed+", destroyed-section hits skipped="+_destroyedSectionHitsSkipped+".");
             GroundSlamDiagnostics.EndCoordinator(_coordinatorOperationId);
             _coordinatorOperationId=0;
             _pendingFlush=false;
@@ -561,7 +561,7 @@ namespace Torrinor.Integrations.SuperViking.Destruction
                 __0==null || !TaggedSounds.Contains(__0.GetInstanceID()))
                 return true;
             Vector3 position=__0.transform.position;
-            if(Budget.TryAdmit(position.x,position.y,position.z))
+            if(AudioBudget.TryAdmit(position.x,position.y,position.z))
             {
                 DestructionRealizationCoordinator.RecordAudio(position.x,position.y,position.z,true);
                 return true;

@@ -178,8 +178,8 @@ namespace Torrinor.Integrations.SuperViking.LaserVision
             // The trail material is taken by reflection when that type and method exist. Otherwise
             // built-in particle shaders are tried. A null result makes Build fail and retry on the
             // next tick.
-            Type genuine = AccessTools.TypeByName("SuperViking.Util.SpeedTrail");
-            MethodInfo method = genuine == null ? null : AccessTools.Method(genuine, "FindTrailMaterial");
+            Type speedTrail = AccessTools.TypeByName("SuperViking.Util.SpeedTrail");
+            MethodInfo method = speedTrail == null ? null : AccessTools.Method(speedTrail, "FindTrailMaterial");
             Material source = method == null ? null : method.Invoke(null, null) as Material;
             if (source != null)
             {

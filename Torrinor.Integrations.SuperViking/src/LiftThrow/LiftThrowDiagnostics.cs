@@ -99,16 +99,16 @@ namespace Torrinor.Integrations.SuperViking.LiftThrow
             var tree = collider.GetComponentInParent<TreeLog>();
             var item = collider.GetComponentInParent<ItemDrop>();
             var destructible = collider.GetComponentInParent<Destructible>();
-            var mine = collider.GetComponentInParent<MineRock>();
-            var modernMine = collider.GetComponentInParent<MineRock5>();
+            var mineRock = collider.GetComponentInParent<MineRock>();
+            var mineRock5 = collider.GetComponentInParent<MineRock5>();
             var character = collider.GetComponentInParent<Character>();
             var fish = item == null ? null : item.GetComponent<Fish>();
             // The root is the object of the first component found, in the order tree, item,
             // destructible, MineRock5, MineRock, and otherwise the transform root. ZNetView and
             // Rigidbody are looked up only on that root.
             var root = tree != null ? tree.gameObject : item != null ? item.gameObject :
-                destructible != null ? destructible.gameObject : modernMine != null ? modernMine.gameObject :
-                mine != null ? mine.gameObject : collider.transform.root.gameObject;
+                destructible != null ? destructible.gameObject : mineRock5 != null ? mineRock5.gameObject :
+                mineRock != null ? mineRock.gameObject : collider.transform.root.gameObject;
             var view = root == null ? null : root.GetComponent<ZNetView>();
             var body = root == null ? null : root.GetComponent<Rigidbody>();
             var colliders = root == null ? Array.Empty<Collider>() : root.GetComponentsInChildren<Collider>();
@@ -128,7 +128,7 @@ namespace Torrinor.Integrations.SuperViking.LiftThrow
             var facts = new LiftTargetFacts
             {
                 IsTreeLog = tree != null, IsItemDrop = item != null, IsFish = fish != null, IsDestructible = destructible != null,
-                IsCharacter = character != null, IsMineRock = mine != null, IsMineRock5 = modernMine != null,
+                IsCharacter = character != null, IsMineRock = mineRock != null, IsMineRock5 = mineRock5 != null,
                 AlreadyThrown = AlreadyThrown(propThrow, root), HasValidNetworkView = view != null && view.IsValid(),
                 HasNonKinematicRigidbody = body != null && !body.isKinematic, HasSolidEnabledCollider = hasBounds, Diameter = diameter,
                 LogLength = 2f * extents.magnitude, MaximumPropDiameter = MaximumPropDiameter()

@@ -5,6 +5,7 @@ using System.Text;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
+using Torrinor.Core.Representation;
 
 namespace Torrinor.Integrations.SuperViking.SharedActions;
 
@@ -19,7 +20,7 @@ internal static class SharedActionDiagnostics
     private sealed class ActionState
     {
         internal SharedActionKind Kind;
-        internal Torrinor.Core.Representation.SharedActionPhase Phase;
+        internal SharedActionPhase Phase;
         internal int ActionId;
         internal int Sequence;
     }
@@ -27,7 +28,7 @@ internal static class SharedActionDiagnostics
     private sealed class Event
     {
         internal SharedActionKind Kind;
-        internal Torrinor.Core.Representation.SharedActionPhase Phase;
+        internal SharedActionPhase Phase;
         internal int ActionId;
         internal int Sequence;
         internal float Time;
@@ -56,7 +57,7 @@ internal static class SharedActionDiagnostics
         log.LogInfo("Shared Lift/Throw action timeline diagnostics attached to the ordered representation path.");
     }
 
-    internal static void Record(SharedActionKind kind, Torrinor.Core.Representation.SharedActionPhase next, int actionId,
+    internal static void Record(SharedActionKind kind, SharedActionPhase next, int actionId,
                                 int sequence, string source)
     {
         if (!_enabled)
@@ -67,7 +68,7 @@ internal static class SharedActionDiagnostics
         if (!States.TryGetValue(kind, out state))
         {
             // A kind seen for the first time starts from Ready.
-            state = new ActionState { Kind = kind, Phase = Torrinor.Core.Representation.SharedActionPhase.Ready };
+            state = new ActionState { Kind = kind, Phase = SharedActionPhase.Ready };
             States.Add(kind, state);
         }
         state.Phase = next;

@@ -80,22 +80,22 @@ namespace Torrinor.Integrations.SuperViking.SharedActions
         /// The field order here must match Read exactly. Changing the layout breaks peers that
         /// still use the old one, which RpcName marks as v1.
         /// </summary>
-        private static void Write(ZPackage p, SharedActionPacket k)
+        private static void Write(ZPackage package, SharedActionPacket packet)
         {
-            p.Write(k.ProtocolVersion); p.Write(k.ActorId); p.Write(k.ActorObjectId);
-            p.Write(k.ActionKind); p.Write(k.ActionId); p.Write(k.Sequence);
-            p.Write((int)k.Phase); p.Write(k.TargetOwnerId); p.Write(k.TargetObjectId);
-            p.Write(k.LifetimeSeconds);
+            package.Write(packet.ProtocolVersion); package.Write(packet.ActorId); package.Write(packet.ActorObjectId);
+            package.Write(packet.ActionKind); package.Write(packet.ActionId); package.Write(packet.Sequence);
+            package.Write((int)packet.Phase); package.Write(packet.TargetOwnerId); package.Write(packet.TargetObjectId);
+            package.Write(packet.LifetimeSeconds);
         }
 
-        private static SharedActionPacket Read(ZPackage p)
+        private static SharedActionPacket Read(ZPackage package)
         {
             return new SharedActionPacket
             {
-                ProtocolVersion = p.ReadInt(), ActorId = p.ReadLong(), ActorObjectId = p.ReadUInt(),
-                ActionKind = p.ReadInt(), ActionId = p.ReadInt(), Sequence = p.ReadInt(),
-                Phase = (SharedActionPhase)p.ReadInt(), TargetOwnerId = p.ReadLong(),
-                TargetObjectId = p.ReadUInt(), LifetimeSeconds = p.ReadSingle()
+                ProtocolVersion = package.ReadInt(), ActorId = package.ReadLong(), ActorObjectId = package.ReadUInt(),
+                ActionKind = package.ReadInt(), ActionId = package.ReadInt(), Sequence = package.ReadInt(),
+                Phase = (SharedActionPhase)package.ReadInt(), TargetOwnerId = package.ReadLong(),
+                TargetObjectId = package.ReadUInt(), LifetimeSeconds = package.ReadSingle()
             };
         }
 
